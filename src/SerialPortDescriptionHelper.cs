@@ -94,8 +94,9 @@ namespace ProMicroSimhubStandardLedDriverUtility
 
 
                                         // Both matches are exactly four hex digits, so parsing
-                                        // cannot overflow, e.g. "2341" gives 9025.
-                                        descr.iVID = int.Parse(descr.VID, NumberStyles.HexNumber);
+                                        // cannot overflow, e.g. "2341" gives 9025; an unparsed VID
+                                        // leaves iVID at 0.
+                                        descr.iVID = vidm.Success ? int.Parse(descr.VID, NumberStyles.HexNumber) : 0;
                                         descr.iPID = int.Parse(descr.PID, NumberStyles.HexNumber);
 
                                         var key = descr.VID + "_" + descr.PID;
@@ -108,7 +109,8 @@ namespace ProMicroSimhubStandardLedDriverUtility
                         catch (Exception)
                         {
                             // If the WMI query fails, every port is listed by name only, with zero
-                            // IDs and no reservation.
+                            // IDs and no reservation, in place of any ports already added.
+                            res.Clear();
                             foreach (var descr in SerialPort.GetPortNames())
                             {
                                 res.Add(new SerialPortDescription()
