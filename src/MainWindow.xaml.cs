@@ -152,10 +152,7 @@ namespace ProMicroSimhubStandardLedDriverUtility
 
         private void ButtonRedCount_Click(object sender, RoutedEventArgs e)
         {
-            var r = 0xFF;
-            var g = 0x0;
-            var b = 0x0;
-            SetColor((byte)r, (byte)g, (byte)b);
+            SetColor(0xFF, 0x00, 0x00);
         }
 
         private void SetColor(byte r, byte g, byte b)
@@ -211,7 +208,7 @@ namespace ProMicroSimhubStandardLedDriverUtility
         {
             // Sends the unlock command without waiting for a reply, so the board is ready before
             // the Leonardo-type uploader opens the port.
-            var res = WithSerialPort(Model.SelectedSerialPort, (port) => {
+            WithSerialPort(Model.SelectedSerialPort, (port) => {
 
                 port.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, (byte)'u', (byte)'n', (byte)'l', (byte)'o', (byte)'c', 0x02 }, 0, 12);
 
@@ -281,24 +278,15 @@ namespace ProMicroSimhubStandardLedDriverUtility
         }
         private void ButtonGreenCount_Click(object sender, RoutedEventArgs e)
         {
-            var r = 0x0;
-            var g = 0xFF;
-            var b = 0x0;
-            SetColor((byte)r, (byte)g, (byte)b);
+            SetColor(0x00, 0xFF, 0x00);
         }
         private void ButtonBlueCount_Click(object sender, RoutedEventArgs e)
         {
-            var r = 0x0;
-            var g = 0x0;
-            var b = 0xFF;
-            SetColor((byte)r, (byte)g, (byte)b);
+            SetColor(0x00, 0x00, 0xFF);
         }
         private void ButtonWhiteCount_Click(object sender, RoutedEventArgs e)
         {
-            var r = 0xFF;
-            var g = 0xFF;
-            var b = 0xFF;
-            SetColor((byte)r, (byte)g, (byte)b);
+            SetColor(0xFF, 0xFF, 0xFF);
         }
     }
 }
