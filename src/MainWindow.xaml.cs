@@ -86,7 +86,7 @@ namespace ProMicroSimhubStandardLedDriverUtility
         /// message and returns true; an exception from the action shows a message and returns
         /// false.
         /// </summary>
-        private bool WithSerialPort(string portName, Func<System.IO.Ports.SerialPort, bool> a)
+        private bool WithSerialPort(string portName, Func<System.IO.Ports.SerialPort, bool> action)
         {
             System.IO.Ports.SerialPort port = null;
             try
@@ -108,7 +108,7 @@ namespace ProMicroSimhubStandardLedDriverUtility
 
             try
             {
-                return a(port);
+                return action(port);
             }
             catch
             {

@@ -111,12 +111,12 @@ namespace ProMicroSimhubStandardLedDriverUtility
                             // If the WMI query fails, every port is listed by name only, with zero
                             // IDs and no reservation, in place of any ports already added.
                             res.Clear();
-                            foreach (var descr in SerialPort.GetPortNames())
+                            foreach (var portName in SerialPort.GetPortNames())
                             {
                                 res.Add(new SerialPortDescription()
                                 {
-                                    Description = descr,
-                                    PortName = descr
+                                    Description = portName,
+                                    PortName = portName
                                 });
                             }
                         }
